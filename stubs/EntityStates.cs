@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Frozen, Death }
+    public enum InterruptPriority { Any, Skill }
 
     public struct SerializableEntityStateType
     {

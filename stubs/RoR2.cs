@@ -254,11 +254,11 @@ namespace RoR2
 
     public enum DamageColorIndex { Default }
 
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf }
+    public enum AttackerFiltering { Default, NeverHitSelf }
 
     public class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet, Buckshot }
+        public enum FalloffModel { None, DefaultBullet }
 
         public GameObject owner, weapon, tracerEffectPrefab, hitEffectPrefab;
         public Vector3 origin, aimVector;
@@ -276,7 +276,7 @@ namespace RoR2
 
     public class BlastAttack
     {
-        public enum FalloffModel { None, Linear, SweetSpot }
+        public enum FalloffModel { None, SweetSpot }
 
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex;
@@ -291,7 +291,7 @@ namespace RoR2
             Engine.Write($"blast radius={radius:0.##} damage={baseDamage:0.##} type={damageType.damageType} falloff={falloffModel} at {position}");
     }
 
-    public enum TeamIndex { None = -1, Neutral, Player, Monster }
+    public enum TeamIndex { None = -1, Player, Monster }
 
     public class TeamComponent : MonoBehaviour
     {
@@ -398,12 +398,7 @@ namespace RoR2
     {
         public class Node
         {
-            public Node(string name, bool isFolder, Node parent)
-            {
-                this.name = name;
-            }
-
-            public string name { get; }
+            public Node(string name, bool isFolder, Node parent) { }
         }
     }
 
