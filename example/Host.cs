@@ -106,15 +106,22 @@ public static class Host
         }
     }
 
-    /// <summary>An enemy projectile appears at the player; if it is still there a tick later, it hits.</summary>
-    private static void Shoot(float damage)
+    /// <summary>A projectile of the team, carrying the damage, at the player's core.</summary>
+    public static GameObject Projectile(float damage, TeamIndex team)
     {
-        var projectile = new GameObject("EnemyProjectile") { layer = LayerIndex.projectile.intVal };
+        var projectile = new GameObject("Projectile") { layer = LayerIndex.projectile.intVal };
         projectile.transform.position = Player.corePosition;
         projectile.AddComponent<Collider>();
         projectile.AddComponent<ProjectileController>();
-        projectile.AddComponent<TeamFilter>().teamIndex = TeamIndex.Monster;
+        projectile.AddComponent<TeamFilter>().teamIndex = team;
         projectile.AddComponent<ProjectileDamage>().damage = damage;
+        return projectile;
+    }
+
+    /// <summary>An enemy projectile appears at the player; if it is still there a tick later, it hits.</summary>
+    private static void Shoot(float damage)
+    {
+        GameObject projectile = Projectile(damage, TeamIndex.Monster);
         Engine.Tick();
         if (!projectile) return;
         Player.healthComponent.TakeDamage(new DamageInfo { attacker = enemy, damage = damage });
@@ -125,7 +132,8 @@ public static class Host
     {
         GunHeat heat = Player.GetComponent<GunHeat>();
         JetpackFuel fuel = Player.GetComponent<JetpackFuel>();
-        int turrets = UnityEngine.Object.FindObjectsOfType<CharacterBody>().Count(b => b.bodyIndex == BodyCatalog.FindBodyIndex("EngiTurretBody"));
+        BodyIndex turret = BodyCatalog.FindBodyIndex("EngiTurretBody");
+        int turrets = UnityEngine.Object.FindObjectsOfType<CharacterBody>().Count(b => b.bodyIndex == turret);
         return $"health {Player.healthComponent.health:0.#} | heat {(heat ? heat.heat : 0f):0.00}{(heat && heat.overheated ? " overheated" : "")}"
             + $" | fuel {(fuel ? fuel.fuel : 1f):0.00}{(fuel && fuel.flying ? " flying" : fuel && fuel.braking ? " braking" : "")}"
             + $" | jetpack stock {Player.skillLocator.secondary.stock} | shield {Player.GetBuffCount(ContentManager.content.buffDefs[0])}"
