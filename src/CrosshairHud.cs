@@ -75,7 +75,7 @@ namespace EngiArsenal
             if (PersonalShield.ShieldBuff)
             {
                 int stacks = body.GetBuffCount(PersonalShield.ShieldBuff);
-                bool pulseAvailable = stacks >= 200;
+                bool pulseAvailable = stacks >= PersonalShield.PulseStacks;
                 // Charge fills over 0 to 100 stacks; from 200 the arc is drawn full and flashing
                 // instead, and 100 to 199 also reads full.
                 float shield = pulseAvailable ? 0f : Mathf.Clamp01(stacks / 100f);

@@ -189,7 +189,7 @@ namespace EngiArsenal
             int stacks;
             if (pulsing)
             {
-                stacks = 200;
+                stacks = PersonalShield.PulseStacks;
             }
             else if (remaining > 0f && hp > 0f)
             {
@@ -245,7 +245,7 @@ namespace EngiArsenal
             if (visual)
             {
                 // 200 stacks means the shield is pulsing, so the bubble throbs up to 25% larger.
-                float pulse = stacks >= 200 ? 1f + 0.25f * Mathf.Abs(Mathf.Sin(Time.time * 25f)) : 1f;
+                float pulse = stacks >= PersonalShield.PulseStacks ? 1f + 0.25f * Mathf.Abs(Mathf.Sin(Time.time * 25f)) : 1f;
                 visual.transform.localScale = visualBaseScale * pulse;
             }
         }
