@@ -17,9 +17,9 @@ namespace EngiArsenal
         /// </summary>
         private static CharacterBody firingTurret;
         /// <summary>
-        /// -1 until the catalog has loaded; no body matches it before then.
+        /// None until the catalog has loaded; no body matches it before then.
         /// </summary>
-        private static BodyIndex turretBodyIndex = (BodyIndex)(-1);
+        private static BodyIndex turretBodyIndex = BodyIndex.None;
         private static readonly HashSet<NetworkInstanceId> knownCannonTurrets = new HashSet<NetworkInstanceId>();
 
         // attackSpeed has a non-public setter
