@@ -128,9 +128,8 @@ namespace EngiArsenal
         /// </summary>
         private static Texture2D MakeDot()
         {
-            Texture2D t = new Texture2D(16, 16, TextureFormat.RGBA32, false);
-            t.filterMode = FilterMode.Bilinear;
-            Texture2D tex = t;
+            Texture2D tex = new Texture2D(16, 16, TextureFormat.RGBA32, false);
+            tex.filterMode = FilterMode.Bilinear;
             for (int y = 0; y < 16; y++)
                 for (int x = 0; x < 16; x++)
                 {
