@@ -199,10 +199,9 @@ namespace EngiArsenal
                                  LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 return;
 
-            // Despite its name this grows with distance: at reach the radius is BurnRadiusMax,
-            // touching the ground it is BurnRadiusMin.
-            float closeness = Mathf.Clamp01(hit.distance / reach);
-            float radius = Mathf.Lerp(Plugin.BurnRadiusMin.Value, Plugin.BurnRadiusMax.Value, closeness);
+            // At reach the radius is BurnRadiusMax, touching the ground it is BurnRadiusMin.
+            float heightShare = Mathf.Clamp01(hit.distance / reach);
+            float radius = Mathf.Lerp(Plugin.BurnRadiusMin.Value, Plugin.BurnRadiusMax.Value, heightShare);
 
             new BlastAttack
             {
