@@ -11,7 +11,7 @@ namespace EngiArsenal
         public static GameObject Impact;
         public static GameObject Muzzleflash;
         public static GameObject Smoke;
-        public static string Sound;
+        public static string TurretSound;
 
         public static void Init()
         {
@@ -30,16 +30,16 @@ namespace EngiArsenal
             }
             // The turret sound is looked up once and cached; an empty string is cached too, so a
             // failed lookup is never repeated.
-            if (Sound != null)
+            if (TurretSound != null)
             {
-                return Sound;
+                return TurretSound;
             }
             // Reflection reads the turret's gauss sound field, which may not be public. A missing
             // field gives an empty string rather than null.
-            Sound = typeof(EntityStates.EngiTurret.EngiTurretWeapon.FireGauss)
+            TurretSound = typeof(EntityStates.EngiTurret.EngiTurretWeapon.FireGauss)
                 .GetField("attackSoundString", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
                 ?.GetValue(null) as string ?? "";
-            return Sound;
+            return TurretSound;
         }
     }
 
